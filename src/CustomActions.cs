@@ -119,6 +119,7 @@ namespace MelroTo
                     var displayName = subKey.GetValue("DisplayName") as string;
                     var displayVersion = subKey.GetValue("DisplayVersion") as string;
                     var publisher = subKey.GetValue("Publisher") as string;
+                    subKey.Close();
 
                     // The Contains match is a case-sensitive substring match, so longer names that
                     // include appName also qualify.
@@ -147,6 +148,7 @@ namespace MelroTo
                     var displayName = subKey.GetValue("DisplayName") as string;
                     var displayVersion = subKey.GetValue("DisplayVersion") as string;
                     var publisher = subKey.GetValue("Publisher") as string;
+                    subKey.Close();
 
                     if (displayName != null && displayName.Contains(appName) && displayVersion != null && displayVersion != app && publisher != null && publisher != "Fenlefen")
                     {
