@@ -104,7 +104,7 @@ namespace MelroTo
             string minorVersion = match.NextMatch().Value;
             string build = match.NextMatch().NextMatch().Value;
 
-            var app = string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}", majorVersion, minorVersion, build);
+            var currentVersion = string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}", majorVersion, minorVersion, build);
 
             string registryKeyString = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
             var key = Registry.LocalMachine.OpenSubKey(registryKeyString);
@@ -123,7 +123,7 @@ namespace MelroTo
 
                     // The Contains match is a case-sensitive substring match, so longer names that
                     // include appName also qualify.
-                    if (displayName != null && displayName.Contains(appName) && displayVersion != null && displayVersion != app && publisher != null && publisher != "Fenlefen")
+                    if (displayName != null && displayName.Contains(appName) && displayVersion != null && displayVersion != currentVersion && publisher != null && publisher != "Fenlefen")
                     {
                         InstalledVersion = displayVersion;
 
@@ -150,7 +150,7 @@ namespace MelroTo
                     var publisher = subKey.GetValue("Publisher") as string;
                     subKey.Close();
 
-                    if (displayName != null && displayName.Contains(appName) && displayVersion != null && displayVersion != app && publisher != null && publisher != "Fenlefen")
+                    if (displayName != null && displayName.Contains(appName) && displayVersion != null && displayVersion != currentVersion && publisher != null && publisher != "Fenlefen")
                     {
                         InstalledVersion = displayVersion;
 
