@@ -67,20 +67,17 @@ namespace MelroTo
             InstalledVersion = null;
             try
             {
-                var result = CheckInstalled("Vendor Access Management System");
-                if (result)
+                if (CheckInstalled("Vendor Access Management System"))
                 {
                     // An entry with an empty DisplayVersion still matches, so the prompt leaves
                     // out the version.
                     if (string.IsNullOrEmpty(InstalledVersion))
                     {
-                        var res = MessageBox.Show("Another version of Fenlefen Vendor Access Management System is already installed. Do you want to uninstall the installed version?", "Install", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, TopMostOption);
                         // Yes only lets the installation continue. No removal happens in this
                         // method.
-                        return res == DialogResult.Yes ? ActionResult.Success : ActionResult.Failure;
+                        return MessageBox.Show("Another version of Fenlefen Vendor Access Management System is already installed. Do you want to uninstall the installed version?", "Install", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, TopMostOption) == DialogResult.Yes ? ActionResult.Success : ActionResult.Failure;
                     }
-                    var res1 = MessageBox.Show("Another version of Fenlefen Vendor Access Management System, Version: " + InstalledVersion + ", is already installed. Do you want to uninstall this version?", "Install", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, TopMostOption);
-                    return res1 == DialogResult.Yes ? ActionResult.Success : ActionResult.Failure;
+                    return MessageBox.Show("Another version of Fenlefen Vendor Access Management System, Version: " + InstalledVersion + ", is already installed. Do you want to uninstall this version?", "Install", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, TopMostOption) == DialogResult.Yes ? ActionResult.Success : ActionResult.Failure;
                 }
             }
             catch (Exception ex)
